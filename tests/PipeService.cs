@@ -8,7 +8,8 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DocopriAuthService.Tests {
-    // Starts and stops the service as the service manager does, over a registry folder of the tests' own.
+    // Starts and stops the service as the service manager does, over a folder of the tests' own
+    // that holds their registry and directory.
     public class TestService : CPAAuthService {
         public static readonly string Folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "service-data");
 
@@ -16,6 +17,7 @@ namespace DocopriAuthService.Tests {
             if (Directory.Exists(Folder)) {
                 Directory.Delete(Folder, true);
             }
+            Directory.CreateDirectory(Folder);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Folder, "registry"));
         }
 
