@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Configuration.Install;
 using System.Linq;
 using System.ServiceProcess;
-using DocopriAuthService;
 using Xunit;
 
 namespace DocopriAuthService.Tests {
