@@ -20,32 +20,28 @@ namespace DocopriAuthService.Tests {
             }
         }
 
+        private static void assertSettings(string sid, string printer, string userName, string printerName, uint msgLevel) {
+            var reply = PipeClient.Ask("f4cdparegaccess", sid, printer);
+
+            Assert.Equal(CPAMessages.PA_SUCCESS, reply.ReadUInt32());
+            Assert.Equal(userName, reply.ReadText());
+            Assert.Equal(0, reply.ReadInt32());
+            Assert.Equal(printerName, reply.ReadText());
+            Assert.Equal(msgLevel, reply.ReadUInt32());
+        }
+
         [Fact]
         public void AnswersTheUsersPrinterSettings() {
             setValues(Registry.Users, "S-1-5-21-1-2-3-1001" + UserPrinters + "Office" + Settings,
                 "UserName", "alice", "PrinterName", "Office Laser", "MsgLevel", 2);
-
-            var reply = PipeClient.Ask("f4cdparegaccess", "S-1-5-21-1-2-3-1001", "Office");
-
-            Assert.Equal(CPAMessages.PA_SUCCESS, reply.ReadUInt32());
-            Assert.Equal("alice", reply.ReadText());
-            Assert.Equal(0, reply.ReadInt32());
-            Assert.Equal("Office Laser", reply.ReadText());
-            Assert.Equal(2u, reply.ReadUInt32());
+            assertSettings("S-1-5-21-1-2-3-1001", "Office", "alice", "Office Laser", 2);
         }
 
         [Fact]
         public void FallsBackToTheMachinesMsgLevel() {
             Registry.Users.CreateSubKey("S-1-5-21-1-2-3-1002").Close();
             setValues(Registry.LocalMachine, MachinePrinters + "Lobby" + Settings, "MsgLevel", 1);
-
-            var reply = PipeClient.Ask("f4cdparegaccess", "S-1-5-21-1-2-3-1002", "Lobby");
-
-            Assert.Equal(CPAMessages.PA_SUCCESS, reply.ReadUInt32());
-            Assert.Equal("", reply.ReadText());
-            Assert.Equal(0, reply.ReadInt32());
-            Assert.Equal("", reply.ReadText());
-            Assert.Equal(1u, reply.ReadUInt32());
+            assertSettings("S-1-5-21-1-2-3-1002", "Lobby", "", "", 1);
         }
 
         [Fact]
