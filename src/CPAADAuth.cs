@@ -52,10 +52,12 @@ namespace DocopriAuthService {
 
             initializeUserIdAndMsgId();
 
+            Domain adDomain = null;
+            Domain currentDomain = null;
             try {
 
-                Domain adDomain = Domain.GetDomain(new DirectoryContext(DirectoryContextType.Domain, domainName));
-                Domain currentDomain = Domain.GetCurrentDomain();
+                adDomain = Domain.GetDomain(new DirectoryContext(DirectoryContextType.Domain, domainName));
+                currentDomain = Domain.GetCurrentDomain();
                 if (currentDomain == null || adDomain == null) {
                     m_sMsgId = CPAMessages.PA_AUTHERROR_INVALID_DOMAIN;
                     return false;
@@ -63,9 +65,11 @@ namespace DocopriAuthService {
 
 
                 DirectorySearcher searcher = null;
+                DirectoryEntry searchRoot = null;
                 try {
                     searcher = new DirectorySearcher();
-                    searcher.SearchRoot = new DirectoryEntry(String.Format("LDAP://{0}", adDomain));
+                    searchRoot = new DirectoryEntry(String.Format("LDAP://{0}", adDomain));
+                    searcher.SearchRoot = searchRoot;
                     searcher.ClientTimeout = m_clientTimeOut;
                     searcher.Filter = String.Format("(sAMAccountName={0})", escapeLdapFilterValue(samAccountName));
 
@@ -90,6 +94,10 @@ namespace DocopriAuthService {
                 finally {
                     if (searcher != null) {
                         searcher.Dispose();
+                    }
+                    // the searcher does not dispose a search root that it was given
+                    if (searchRoot != null) {
+                        searchRoot.Dispose();
                     }
                 }
 
@@ -116,6 +124,14 @@ namespace DocopriAuthService {
 
                 m_sMsgId = CPAMessages.PA_COMMONERROR_REBOOT;
                 return false;
+            }
+            finally {
+                if (currentDomain != null) {
+                    currentDomain.Dispose();
+                }
+                if (adDomain != null) {
+                    adDomain.Dispose();
+                }
             }
         }
 

@@ -27,9 +27,9 @@ namespace DocopriAuthService {
         protected override void OnStart(string[] args) {
 
             int numOfThreads = DefaultNumOfThreads;     // the number of server thread instance
-            int threadStopWaitTime = DefaultNumOfThreads;
+            int threadStopWaitTime = DefaultThreadStopWaitTime;
             int waitconnectinterval = DefaultWaitConnectInterval;
-            int readTimeOut = DefaultWaitConnectInterval;  // read timeout for pipe 
+            int readTimeOut = DefaultReadTimeout;  // read timeout for pipe 
             int adClientTimeOut = DefaultAdClientTimeout;   // AD access timeout 
 
             try {
@@ -50,7 +50,7 @@ namespace DocopriAuthService {
                 threadStopWaitTime = DefaultThreadStopWaitTime;
                 adClientTimeOut = DefaultAdClientTimeout;
                 waitconnectinterval = DefaultWaitConnectInterval;
-                readTimeOut = DefaultWaitConnectInterval;
+                readTimeOut = DefaultReadTimeout;
             }
 
             m_adThreadManager = new CPAThreadManager(numOfThreads, threadStopWaitTime);

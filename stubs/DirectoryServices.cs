@@ -61,12 +61,16 @@ namespace System.DirectoryServices {
         }
     }
 
-    internal class DirectoryEntry {
+    internal class DirectoryEntry : IDisposable {
         public DirectoryEntry(string path) {
             Path = path;
         }
 
         public string Path { get; }
+
+        // Holds no connection to the directory file.
+        public void Dispose() {
+        }
     }
 
     internal class DirectorySearcher : IDisposable {
@@ -145,7 +149,7 @@ namespace System.DirectoryServices.ActiveDirectory {
         public string Name { get; }
     }
 
-    internal class Domain {
+    internal class Domain : IDisposable {
         private readonly string m_name;
 
         private Domain(string name) {
@@ -171,6 +175,10 @@ namespace System.DirectoryServices.ActiveDirectory {
 
         public override string ToString() {
             return m_name;
+        }
+
+        // Holds no connection to the directory file.
+        public void Dispose() {
         }
     }
 
