@@ -6,7 +6,7 @@ namespace DocopriAuthService {
     class CPAReadReg {
 
         private const uint MsgLevelError = 0;
-        private const uint MsgLevelWarnning = 1;
+        private const uint MsgLevelWarning = 1;
         private const uint MsgLevelAll = 2;
 
         private String m_UserName;

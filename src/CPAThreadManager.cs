@@ -6,34 +6,34 @@ using System.Diagnostics;
 namespace DocopriAuthService {
     class CPAThreadManager {
         private Thread[] m_serverThreads;
-        private int m_nNumOfThreds;
+        private int m_nNumOfThreads;
         private int m_nThreadStopWaitTime;
 
         public delegate void StopAllMethod();
 
         public CPAThreadManager(int numOfThreads, int threadStopWaitTime) {
-            m_nNumOfThreds = numOfThreads;
+            m_nNumOfThreads = numOfThreads;
             m_nThreadStopWaitTime = threadStopWaitTime;
-            m_serverThreads = new Thread[m_nNumOfThreds];
+            m_serverThreads = new Thread[m_nNumOfThreads];
         }
 
         public int ThreadStopWaitTime {
             get { return m_nThreadStopWaitTime; }
         }
 
-        public int NumOfThreds {
-            get { return m_nNumOfThreds; }
+        public int NumOfThreads {
+            get { return m_nNumOfThreads; }
         }
 
         public void start(ThreadStart method) {
-            for(int i = 0; i < m_nNumOfThreds; i ++) {
+            for(int i = 0; i < m_nNumOfThreads; i ++) {
                 m_serverThreads[i] = new Thread(method);
                 m_serverThreads[i].Start();
             }
         }
 
         public void start(ParameterizedThreadStart method, object args) {
-            for (int i = 0; i < m_nNumOfThreds; i++) {
+            for (int i = 0; i < m_nNumOfThreads; i++) {
                 m_serverThreads[i] = new Thread(method);
                 m_serverThreads[i].Start(args); 
             }
@@ -46,7 +46,7 @@ namespace DocopriAuthService {
             stopAll();
 
             while (aliveCount > 0) {
-                for (int i = 0; i < m_nNumOfThreds; i++) {
+                for (int i = 0; i < m_nNumOfThreads; i++) {
                     if (m_serverThreads[i] != null) {
 
                         try {
