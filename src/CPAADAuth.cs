@@ -9,7 +9,7 @@ using System.Diagnostics;
 namespace DocopriAuthService {
     class CPAADAuth {
         private string m_sUserId;
-        private uint m_sMsgId;
+        private uint m_MsgId;
         private TimeSpan m_clientTimeOut;
 
         public CPAADAuth(int clientTimeOut) {
@@ -22,12 +22,12 @@ namespace DocopriAuthService {
         }
 
         public UInt32 MsgId {
-            get { return m_sMsgId; }
+            get { return m_MsgId; }
         }
 
         private void initializeUserIdAndMsgId() {
             m_sUserId = "";
-            m_sMsgId = 0;
+            m_MsgId = 0;
         }
 
         private static string escapeLdapFilterValue(string value) {
@@ -59,7 +59,7 @@ namespace DocopriAuthService {
                 adDomain = Domain.GetDomain(new DirectoryContext(DirectoryContextType.Domain, domainName));
                 currentDomain = Domain.GetCurrentDomain();
                 if (currentDomain == null || adDomain == null) {
-                    m_sMsgId = CPAMessages.PA_AUTHERROR_INVALID_DOMAIN;
+                    m_MsgId = CPAMessages.PA_AUTHERROR_INVALID_DOMAIN;
                     return false;
                 }
 
@@ -76,17 +76,17 @@ namespace DocopriAuthService {
                     searcher.PropertiesToLoad.Add(adIdMapping);
                     SearchResult result = searcher.FindOne();
                     if (result == null) {
-                        m_sMsgId = CPAMessages.PA_AUTHERROR_AUTH_FAILED;
+                        m_MsgId = CPAMessages.PA_AUTHERROR_AUTH_FAILED;
                         return false;
                     }
 
                     ResultPropertyValueCollection properties = result.Properties[adIdMapping];
                     if (properties.Count == 0) {
-                        m_sMsgId = CPAMessages.PA_AUTHERROR_INVALID_ADIDMAPPING;
+                        m_MsgId = CPAMessages.PA_AUTHERROR_INVALID_ADIDMAPPING;
                         return false;
                     }
 
-                    m_sMsgId = CPAMessages.PA_SUCCESS;
+                    m_MsgId = CPAMessages.PA_SUCCESS;
                     m_sUserId = properties[0].ToString();
 
                     return true;
@@ -103,26 +103,26 @@ namespace DocopriAuthService {
 
             }
             catch (ActiveDirectoryObjectNotFoundException) {
-                m_sMsgId = CPAMessages.PA_AUTHERROR_INVALID_DOMAIN;
+                m_MsgId = CPAMessages.PA_AUTHERROR_INVALID_DOMAIN;
                 return false;
             }
             catch (ActiveDirectoryOperationException) {
-                m_sMsgId = CPAMessages.PA_AUTHERROR_CONNECTION_FAILED;
+                m_MsgId = CPAMessages.PA_AUTHERROR_CONNECTION_FAILED;
                 return false;
             }
             catch (ActiveDirectoryServerDownException) {
-                m_sMsgId = CPAMessages.PA_AUTHERROR_CONNECTION_FAILED;
+                m_MsgId = CPAMessages.PA_AUTHERROR_CONNECTION_FAILED;
                 return false;
             }
             catch (COMException) {  
-                m_sMsgId = CPAMessages.PA_AUTHERROR_CONNECTION_FAILED;
+                m_MsgId = CPAMessages.PA_AUTHERROR_CONNECTION_FAILED;
                 return false;
             }
             catch (Exception ex) {
 
                 Debug.Print(ex.Message.ToString());
 
-                m_sMsgId = CPAMessages.PA_COMMONERROR_REBOOT;
+                m_MsgId = CPAMessages.PA_COMMONERROR_REBOOT;
                 return false;
             }
             finally {

@@ -87,8 +87,8 @@ namespace DocopriAuthService {
                         auth.authenticate(strDomainName, strAccountName, strIdMapping);
 
                         // write the result
-                        byte[] uiMsgIDBytes = encoding.GetBytes(auth.UserId);
-                        if (uiMsgIDBytes.Length <= 0 || uiMsgIDBytes.Length > MaxUserIdBytesLength) {
+                        byte[] uiUserIdBytes = encoding.GetBytes(auth.UserId);
+                        if (uiUserIdBytes.Length <= 0 || uiUserIdBytes.Length > MaxUserIdBytesLength) {
                             if(auth.MsgId.Equals(CPAMessages.PA_SUCCESS))
                                 pipeStream.Write(BitConverter.GetBytes(CPAMessages.PA_AUTHERROR_INVALID_ADIDMAPPING), 0, SizeOfUInt);
                             else
@@ -100,11 +100,11 @@ namespace DocopriAuthService {
                             pipeStream.Write(BitConverter.GetBytes(auth.MsgId), 0, SizeOfUInt);
                             pipeStream.Flush();
 
-                            byte[] uiMsgIDLen = BitConverter.GetBytes(uiMsgIDBytes.Length);
-                            pipeStream.Write(uiMsgIDLen, 0, SizeOfInt);
+                            byte[] uiUserIdLen = BitConverter.GetBytes(uiUserIdBytes.Length);
+                            pipeStream.Write(uiUserIdLen, 0, SizeOfInt);
                             pipeStream.Flush();
 
-                            pipeStream.Write(uiMsgIDBytes, 0, uiMsgIDBytes.Length);
+                            pipeStream.Write(uiUserIdBytes, 0, uiUserIdBytes.Length);
                             pipeStream.Flush();
                         }
 

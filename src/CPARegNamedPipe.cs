@@ -95,8 +95,8 @@ namespace DocopriAuthService {
                                 pipeStream.Write(BitConverter.GetBytes(readReg.MsgId), 0, SizeOfUInt);
                                 pipeStream.Flush();
 
-                                byte[] uiMsgIDLen = BitConverter.GetBytes(uName.Length);
-                                pipeStream.Write(uiMsgIDLen, 0, SizeOfInt);
+                                byte[] uiUserNameLen = BitConverter.GetBytes(uName.Length);
+                                pipeStream.Write(uiUserNameLen, 0, SizeOfInt);
                                 pipeStream.Flush();
 
                                 if (uName.Length != 0) {

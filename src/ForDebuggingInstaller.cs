@@ -8,14 +8,14 @@ namespace DocopriAuthService {
     [RunInstaller(true)]
     public class ForDebuggingInstaller : Installer {
         private System.ComponentModel.IContainer components = null;
-        private ServiceProcessInstaller debuggingInstaller;
-        private ServiceInstaller debugInstaller;
+        private ServiceProcessInstaller serviceProcessInstaller;
+        private ServiceInstaller serviceInstaller;
 
         public ForDebuggingInstaller() {
             InitializeComponent();
         }
 
-        private void serviceProcessInstaller1_AfterInstall(object sender, InstallEventArgs e) {
+        private void serviceProcessInstaller_AfterInstall(object sender, InstallEventArgs e) {
         }
 
         protected override void Dispose(bool disposing) {
@@ -26,16 +26,16 @@ namespace DocopriAuthService {
         }
 
         private void InitializeComponent() {
-            this.debuggingInstaller = new ServiceProcessInstaller();
-            this.debugInstaller = new ServiceInstaller();
-            this.debuggingInstaller.Account = ServiceAccount.LocalSystem;
-            this.debuggingInstaller.Password = null;
-            this.debuggingInstaller.Username = null;
-            this.debuggingInstaller.AfterInstall += new InstallEventHandler(this.serviceProcessInstaller1_AfterInstall);
-            this.debugInstaller.ServiceName = "Print Anywhere Authenticator";
+            this.serviceProcessInstaller = new ServiceProcessInstaller();
+            this.serviceInstaller = new ServiceInstaller();
+            this.serviceProcessInstaller.Account = ServiceAccount.LocalSystem;
+            this.serviceProcessInstaller.Password = null;
+            this.serviceProcessInstaller.Username = null;
+            this.serviceProcessInstaller.AfterInstall += new InstallEventHandler(this.serviceProcessInstaller_AfterInstall);
+            this.serviceInstaller.ServiceName = "Print Anywhere Authenticator";
             this.Installers.AddRange(new Installer[] {
-                this.debuggingInstaller,
-                this.debugInstaller});
+                this.serviceProcessInstaller,
+                this.serviceInstaller});
         }
     }
 }
