@@ -33,14 +33,14 @@ namespace DocopriAuthService {
             int adClientTimeOut = DefaultAdClientTimeout;   // AD access timeout 
 
             try {
-                string[] am = Environment.GetCommandLineArgs();
+                string[] commandLineArgs = Environment.GetCommandLineArgs();
 
-                if (am.Length == 6) {
-                    numOfThreads = Int32.Parse(am[1]);
-                    threadStopWaitTime = Int32.Parse(am[2]);
-                    waitconnectinterval = Int32.Parse(am[3]);
-                    readTimeOut = Int32.Parse(am[4]);
-                    adClientTimeOut = Int32.Parse(am[5]);
+                if (commandLineArgs.Length == 6) {
+                    numOfThreads = Int32.Parse(commandLineArgs[1]);
+                    threadStopWaitTime = Int32.Parse(commandLineArgs[2]);
+                    waitconnectinterval = Int32.Parse(commandLineArgs[3]);
+                    readTimeOut = Int32.Parse(commandLineArgs[4]);
+                    adClientTimeOut = Int32.Parse(commandLineArgs[5]);
                 }
             }
             catch (Exception ex) {

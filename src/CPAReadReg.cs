@@ -47,15 +47,15 @@ namespace DocopriAuthService {
             initializeMember();
             try {
 
-                using (RegistryKey rVal1 = Registry.Users.OpenSubKey(sid)) {
-                    if (rVal1 == null) {
+                using (RegistryKey userKey = Registry.Users.OpenSubKey(sid)) {
+                    if (userKey == null) {
                         m_MsgId = CPAMessages.PA_COMMONERROR_REBOOT;
                         return false;
                     }
                 }
 
-                using (RegistryKey rVal2 = Registry.Users.OpenSubKey((sid + "\\Software\\Pelvitia\\dcpr\\Printers\\" + printerObjName + "\\PrinterDriverData\\IndividualInfo"))) {
-                    if (rVal2 == null) {
+                using (RegistryKey userRegKey = Registry.Users.OpenSubKey((sid + "\\Software\\Pelvitia\\dcpr\\Printers\\" + printerObjName + "\\PrinterDriverData\\IndividualInfo"))) {
+                    if (userRegKey == null) {
                         using (RegistryKey defaultRegKey = Registry.LocalMachine.OpenSubKey(("SYSTEM\\CurrentControlSet\\Control\\Print\\Printers\\" + printerObjName + "\\PrinterDriverData\\IndividualInfo"))) {
                             if (defaultRegKey == null) {
                                 m_MsgId = CPAMessages.PA_SUCCESS;
@@ -66,7 +66,7 @@ namespace DocopriAuthService {
                         }
                     }
 
-                    return getregvalue(rVal2);
+                    return getregvalue(userRegKey);
                 }
 
 
