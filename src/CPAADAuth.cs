@@ -120,7 +120,7 @@ namespace DocopriAuthService {
             }
             catch (Exception ex) {
 
-                Debug.Print(ex.Message.ToString());
+                Debug.Print(ex.Message);
 
                 m_MsgId = CPAMessages.PA_COMMONERROR_REBOOT;
                 return false;

@@ -38,7 +38,7 @@ namespace DocopriAuthService {
         private void initializeMember() {
             m_UserName = "";
             m_PrinterName = "";
-            m_MsgLevel = 0;
+            m_MsgLevel = MsgLevelError;
             m_MsgId = 0;
         }
 
@@ -54,9 +54,9 @@ namespace DocopriAuthService {
                     }
                 }
 
-                using (RegistryKey userRegKey = Registry.Users.OpenSubKey((sid + "\\Software\\Pelvitia\\dcpr\\Printers\\" + printerObjName + "\\PrinterDriverData\\IndividualInfo"))) {
+                using (RegistryKey userRegKey = Registry.Users.OpenSubKey(sid + "\\Software\\Pelvitia\\dcpr\\Printers\\" + printerObjName + "\\PrinterDriverData\\IndividualInfo")) {
                     if (userRegKey == null) {
-                        using (RegistryKey defaultRegKey = Registry.LocalMachine.OpenSubKey(("SYSTEM\\CurrentControlSet\\Control\\Print\\Printers\\" + printerObjName + "\\PrinterDriverData\\IndividualInfo"))) {
+                        using (RegistryKey defaultRegKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Printers\\" + printerObjName + "\\PrinterDriverData\\IndividualInfo")) {
                             if (defaultRegKey == null) {
                                 m_MsgId = CPAMessages.PA_SUCCESS;
                                 return true;
@@ -72,7 +72,7 @@ namespace DocopriAuthService {
 
             }
             catch (Exception ex) {
-                Debug.Print(ex.Message.ToString());
+                Debug.Print(ex.Message);
                 m_MsgId = CPAMessages.PA_COMMONERROR_REBOOT;
                 return false;
             }
@@ -89,7 +89,7 @@ namespace DocopriAuthService {
                 m_UserName = (String)rUName;
             }
             catch (Exception ex) {
-                Debug.Print(ex.Message.ToString());
+                Debug.Print(ex.Message);
                 m_MsgId = CPAMessages.PA_COMMONERROR_RESET;
                 return false;
             }
@@ -104,7 +104,7 @@ namespace DocopriAuthService {
                 m_PrinterName = (String)rPName;
             }
             catch (Exception ex) {
-                Debug.Print(ex.Message.ToString());
+                Debug.Print(ex.Message);
                 m_MsgId = CPAMessages.PA_COMMONERROR_RESET;
                 return false;
             }
@@ -119,7 +119,7 @@ namespace DocopriAuthService {
                 m_MsgLevel = Convert.ToUInt32(rMsgLevel);
             }
             catch (Exception ex) {
-                Debug.Print(ex.Message.ToString());
+                Debug.Print(ex.Message);
                 m_MsgId = CPAMessages.PA_COMMONERROR_RESET;
                 return false;
             }
@@ -140,7 +140,7 @@ namespace DocopriAuthService {
                 m_MsgLevel = Convert.ToUInt32(rMsgLevel);
             }
             catch (Exception ex) {
-                Debug.Print(ex.Message.ToString());
+                Debug.Print(ex.Message);
                 m_MsgId = CPAMessages.PA_COMMONERROR_RESET;
                 return false;
             }
